@@ -133,10 +133,10 @@ public class WindowTests
     [Fact]
     public void BrowserThatCannotStartExits4()
     {
-        using var page = new Server(200, null, "<title>Page</title>");
+        // The start fails before any page is asked for, so no server is needed.
         string dir = Temp(), notFolder = Path.Combine(dir, "file"), file = Path.Combine(dir, "result");
         File.WriteAllText(notFolder, "");
-        Assert.Equal(4, Exit(Start(notFolder, file, page.Url)));
+        Assert.Equal(4, Exit(Start(notFolder, file, "http://127.0.0.1:1/")));
         Assert.StartsWith("error ", File.ReadAllText(file));
     }
 }
