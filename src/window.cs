@@ -94,8 +94,8 @@ static class Window
     {
         if (args.Length == 2 && args[0] == "--make-icon") { MakeIcon(args[1]); return 0; }
         // Only the launcher passes a loopback URL. Any other start shows a notice and exits with
-        // code 2.
-        if (args.Length < 1 || !args[0].StartsWith("http://127.0.0.1:"))
+        // code 2; the host is checked too, as user-info before an @ could name another host.
+        if (args.Length < 1 || !args[0].StartsWith("http://127.0.0.1:") || new Uri(args[0]).Host != "127.0.0.1")
         {
             MessageBox.Show("Окно лаунчера запускается самим лаунчером.", "Meltetec Launcher");
             return 2;
@@ -151,9 +151,9 @@ static class Window
                 settings.IsBuiltInErrorPageEnabled = false;
                 web.CoreWebView2.NavigationStarting += (ns, ne) =>
                 {
-                    // Only URLs beginning with the launcher's scheme, host and port may load. Any
-                    // other navigation is cancelled.
-                    if (!ne.Uri.StartsWith(origin)) ne.Cancel = true;
+                    // Only URLs beginning with the launcher's scheme, host and port and a slash may
+                    // load; the slash keeps out a longer port or user-info. Any other is cancelled.
+                    if (!ne.Uri.StartsWith(origin + "/")) ne.Cancel = true;
                 };
                 // Popups are marked handled without opening a window, so links cannot escape into
                 // a new window.

@@ -39,16 +39,16 @@ public class WindowTests
         return process.ExitCode;
     }
 
-    // Answers every request on a free 127.0.0.1 port with one status, Location and page.
+    // Answers every request on a 127.0.0.1 port (a free one for 0) with one status, Location and page.
     sealed class Server : IDisposable
     {
         readonly HttpListener listener = new HttpListener();
         public readonly string Url;
         public int Requests;
 
-        public Server(int status, string location, string page)
+        public Server(int status, string location, string page, int port = 0)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
+            var probe = new TcpListener(IPAddress.Loopback, port);
             probe.Start();
             Url = $"http://127.0.0.1:{((IPEndPoint) probe.LocalEndpoint).Port}/";
             probe.Stop();
@@ -123,11 +123,15 @@ public class WindowTests
     public void NavigationOutsideOriginIsCancelled()
     {
         using var other = new Server(200, null, "<title>Other</title>");
-        using var page = new Server(302, other.Url, "");
-        string file = Path.Combine(Temp(), "result");
-        Assert.Equal(0, Exit(Start(null, file, page.Url)));
-        Assert.StartsWith("fail", File.ReadAllText(file));
-        Assert.Equal(0, other.Requests);
+        // Any other port, and the other's port less its last digit, whose origin the other's URL begins with.
+        foreach (int port in new[] {0, new Uri(other.Url).Port / 10})
+        {
+            using var page = new Server(302, other.Url, "", port);
+            string file = Path.Combine(Temp(), "result");
+            Assert.Equal(0, Exit(Start(null, file, page.Url)));
+            Assert.StartsWith("fail", File.ReadAllText(file));
+            Assert.Equal(0, other.Requests);
+        }
     }
 
     [Fact]

@@ -65,6 +65,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public void Navigate(string uri)
         {
+            // As a browser does, the handlers see the URL in its normal form: http://h:p becomes http://h:p/.
+            uri = new Uri(uri).AbsoluteUri;
             var starting = new CoreWebView2NavigationStartingEventArgs { Uri = uri };
             NavigationStarting?.Invoke(this, starting);
             if (starting.Cancel) Completed(false);
