@@ -176,7 +176,7 @@ static class Window
                 // Exit code 3 means the WebView2 runtime is missing, and 4 means any other startup
                 // failure. Main returns this value after Run ends.
                 exitCode = exception.GetType().Name.Contains("RuntimeNotFound") ||
-                    exception is Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException ? 3 : 4;
+                    exception is WebView2RuntimeNotFoundException ? 3 : 4;
                 if (testFile != null) System.IO.File.WriteAllText(testFile,
                     "error " + exception.GetType().Name + " " + exception.Message);
                 form.Close();
